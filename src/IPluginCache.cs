@@ -1,5 +1,3 @@
-using CyreTro.Os;
-using Xen = CyreTro.Os.Wrapper;
 
 namespace CyreTro.MediaServer {
     /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using CyreTro.Os.App;
 
 namespace CyreTro.MediaServer
 {

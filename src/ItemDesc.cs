@@ -1,7 +1,5 @@
 using CyreTro.Net.Device;
 using CyreTro.MediaServer;
-using CyreTro.Os;
-using MediaInfoDotNet;
 using Itunes;
 using System.Drawing.Imaging;
 using System.Security.Cryptography;

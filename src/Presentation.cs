@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
+using CyreTro.Net.Device;
 using CyreTro.Xapp;
 
 namespace CyreTro.MediaServer
@@ -53,9 +54,9 @@ namespace CyreTro.MediaServer
 
         // IResourceManager
 
-        public void WriteResource(string aUri, int aIndex, List<String> aLanguageList, IResourceWriter aResourceWriter)
+        public void WriteResource(string aUri, uint aIpAddress, List<String> aLanguageList, IResourceWriter aResourceWriter)
         {
-            iFramework.WriteResource(aUri, aIndex, aLanguageList, aResourceWriter);
+            iFramework.WriteResource(aUri, aIpAddress, aLanguageList, aResourceWriter);
         }
     }
 
