@@ -116,6 +116,7 @@ namespace CyreTro.MediaServer
             {
                 iBrowseable.Update(aPlugin.Browseable);
                 iNextRefresh = aPlugin.NextRefresh;
+                iRefreshFromCache = false;
             }
             else
             {

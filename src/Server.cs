@@ -143,6 +143,7 @@ namespace CyreTro.MediaServer
             iMutex.WaitOne();
             iAdapterList.Dispose();
             iAdapterList = new AdapterList(aSubnet);
+            iSubnet = aSubnet;
             NetworkAdapter adapter = iAdapterList.Adapter;
             iMutex.ReleaseMutex();
 
