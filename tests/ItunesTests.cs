@@ -9,20 +9,6 @@ using Xunit;
 
 public class ItunesTests
 {
-    class DeviceManager : IDeviceManager
-    {
-        public bool WebPluginsEnabled { set { } }
-        public bool ItunesEnabled { set { } }
-        public bool PlaylistManagerDeviceEnabled { set { } }
-    }
-
-    class NetworkManager : INetworkManager
-    {
-        public IAdapterList AdapterList { get { return new AdapterList(127); } }
-        public void SetSubnet(uint aSubnet) { }
-        public event EventHandler<EventArgs> AdapterListChanged { add { } remove { } }
-    }
-
     /// <summary>
     /// A new user data folder holding a library of three tracks (files of their own) and two
     /// playlists, saved as the enabled library.
@@ -69,7 +55,7 @@ public class ItunesTests
         string lLibrary;
         string lRoot = NewRoot(out lLibrary);
         Presentation lPresentation = new Presentation(new PageMain());
-        BrowseableRoot lBrowseable = new BrowseableRoot("Test Itunes", new AdapterList(127).Adapter, lRoot, "file:///nonexistent", new DeviceManager(), new NetworkManager(), lPresentation);
+        BrowseableRoot lBrowseable = new BrowseableRoot("Test Itunes", new AdapterList(127).Adapter, lRoot, "file:///nonexistent", new TestServer.DeviceManager(), new TestServer.NetworkManager(), lPresentation);
         lBrowseable.Start();
         TestServer.WaitFor(() => lBrowseable.Children("0").Any(i => i.Id == "itunes"));
 

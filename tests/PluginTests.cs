@@ -12,54 +12,6 @@ using Xunit;
 
 public class PluginTests
 {
-    class DeviceManager : IDeviceManager
-    {
-        public bool WebPluginsEnabled { set { } }
-        public bool ItunesEnabled { set { } }
-        public bool PlaylistManagerDeviceEnabled { set { } }
-    }
-
-    class NetworkManager : INetworkManager
-    {
-        public IAdapterList AdapterList { get { return new AdapterList(127); } }
-        public void SetSubnet(uint aSubnet) { }
-        public event EventHandler<EventArgs> AdapterListChanged { add { } remove { } }
-    }
-
-    /// <summary>
-    /// A plugin repository in a new folder; each Commit writes the given files and removes the rest.
-    /// </summary>
-    class PluginRepository
-    {
-        public string Path;
-
-        public PluginRepository(string aPath)
-        {
-            Path = aPath;
-            LibGit2Sharp.Repository.Init(Path);
-        }
-
-        public void Commit(Dictionary<string, string> aFiles)
-        {
-            using (LibGit2Sharp.Repository lRepository = new LibGit2Sharp.Repository(Path))
-            {
-                foreach (string lFile in lRepository.Index.Select(e => e.Path).ToList())
-                {
-                    File.Delete(System.IO.Path.Combine(Path, lFile));
-                }
-                foreach (KeyValuePair<string, string> lFile in aFiles)
-                {
-                    string lFullName = System.IO.Path.Combine(Path, lFile.Key);
-                    Directory.CreateDirectory(System.IO.Path.GetDirectoryName(lFullName));
-                    File.WriteAllText(lFullName, lFile.Value);
-                }
-                Commands.Stage(lRepository, "*");
-                Signature lSignature = new Signature("test", "test@localhost", DateTimeOffset.Now);
-                lRepository.Commit("plugins", lSignature, lSignature);
-            }
-        }
-    }
-
     /// <summary>
     /// An XSL plugin named aName whose container, of type aType, is the document at aUri; each of
     /// the document's aItems becomes an item with the given artwork.
@@ -100,7 +52,7 @@ public class PluginTests
         }
         string lPage = System.IO.Path.Combine(lFolder, "page.html");
         File.WriteAllText(lPage, "<html><body><h1>Caf&eacute; list</h1><ul><li>Caf&eacute; song<li>Rock &amp; roll</ul></body></html>");
-        PluginRepository lRepository = new PluginRepository(System.IO.Path.Combine(lFolder, "git"));
+        TestServer.PluginRepository lRepository = new TestServer.PluginRepository(System.IO.Path.Combine(lFolder, "git"));
         lRepository.Commit(new Dictionary<string, string>
         {
             { "folder.xml", Folder("Root", Item("Root item") + "<folder>sub</folder><xsl>page</xsl>") },
@@ -159,7 +111,7 @@ public class PluginTests
         string lFeed2 = System.IO.Path.Combine(lRoot, "feed2.xml");
         File.WriteAllText(lFeed, "<feed title='Feed'><entry>One</entry></feed>");
         File.WriteAllText(lFeed2, "<feed title='Feed2'><entry>Two</entry></feed>");
-        PluginRepository lRepository = new PluginRepository(System.IO.Path.Combine(lRoot, "git"));
+        TestServer.PluginRepository lRepository = new TestServer.PluginRepository(System.IO.Path.Combine(lRoot, "git"));
         Dictionary<string, string> lFiles = new Dictionary<string, string>
         {
             { "folder.xml", Folder("Root", "<xsl>feed</xsl><xsl>feed2</xsl><folder>sub</folder>") },
@@ -169,7 +121,7 @@ public class PluginTests
         };
         lRepository.Commit(lFiles);
         Presentation lPresentation = new Presentation(new PageMain());
-        BrowseableRoot lBrowseable = new BrowseableRoot("Test Routing", new AdapterList(127).Adapter, lRoot, lRepository.Path, new DeviceManager(), new NetworkManager(), lPresentation);
+        BrowseableRoot lBrowseable = new BrowseableRoot("Test Routing", new AdapterList(127).Adapter, lRoot, lRepository.Path, new TestServer.DeviceManager(), new TestServer.NetworkManager(), lPresentation);
         int lChanges = 0;
         lBrowseable.ContentsChanged += (s, e) => lChanges++;
 
@@ -213,7 +165,7 @@ public class PluginTests
 
         // after a restart, a plugin is read back from its cache, not from its source
         File.Delete(lFeed2);
-        lBrowseable = new BrowseableRoot("Test Routing", new AdapterList(127).Adapter, lRoot, lRepository.Path, new DeviceManager(), new NetworkManager(), lPresentation);
+        lBrowseable = new BrowseableRoot("Test Routing", new AdapterList(127).Adapter, lRoot, lRepository.Path, new TestServer.DeviceManager(), new TestServer.NetworkManager(), lPresentation);
         lBrowseable.Fetch();
         Assert.Equal(new[] { "Feed2 (initialising)" }, Titles(lBrowseable.Children("0")));
         lBrowseable.RefreshDue();

@@ -7,7 +7,6 @@ using System.Net;
 using System.Runtime.Serialization.Json;
 using System.Xml;
 using System.Xml.Linq;
-using LibGit2Sharp;
 using Xunit;
 
 public class PresentationTests
@@ -79,19 +78,14 @@ public class PresentationTests
     [Fact]
     public void SessionGetsTheStateAndDisablesAPlugin()
     {
-        string lGit = Path.Combine(Path.GetTempPath(), "mediaserver-git-" + Guid.NewGuid().ToString("N"));
-        Repository.Init(lGit);
-        Directory.CreateDirectory(Path.Combine(lGit, "sub"));
-        File.WriteAllText(Path.Combine(lGit, "folder.xml"), "<container name=\"Root\"><folder>sub</folder></container>");
-        File.WriteAllText(Path.Combine(lGit, "sub", "folder.xml"), "<container name=\"Sub &quot;one&quot; \\ &lt;b&gt;\"/>");
-        using (Repository lRepository = new Repository(lGit))
+        TestServer.PluginRepository lRepository = new TestServer.PluginRepository(Path.Combine(Path.GetTempPath(), "mediaserver-git-" + Guid.NewGuid().ToString("N")));
+        lRepository.Commit(new Dictionary<string, string>
         {
-            Commands.Stage(lRepository, "*");
-            Signature lSignature = new Signature("test", "test@localhost", DateTimeOffset.Now);
-            lRepository.Commit("plugins", lSignature, lSignature);
-        }
+            { "folder.xml", "<container name=\"Root\"><folder>sub</folder></container>" },
+            { "sub/folder.xml", "<container name=\"Sub &quot;one&quot; \\ &lt;b&gt;\"/>" },
+        });
 
-        using (TestServer lServer = new TestServer("Presentation", lGit))
+        using (TestServer lServer = new TestServer("Presentation", lRepository.Path))
         {
             PageSession lSession = new PageSession(lServer.Server.PresentationUri);
             string lName = "Sub \"one\" \\ <b>";

@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
 using System.Xml;
 using CyreTro.MediaServer;
 using CyreTro.Net.Device;
+using LibGit2Sharp;
 using Xunit;
 
 // The tests share the user data folder setting and the log, so they run one at a time.
@@ -20,6 +23,54 @@ class TestServer : IDisposable
     public PageMain Page;
     public Presentation Presentation;
     public Server Server;
+
+    public class DeviceManager : IDeviceManager
+    {
+        public bool WebPluginsEnabled { set { } }
+        public bool ItunesEnabled { set { } }
+        public bool PlaylistManagerDeviceEnabled { set { } }
+    }
+
+    public class NetworkManager : INetworkManager
+    {
+        public IAdapterList AdapterList { get { return new AdapterList(127); } }
+        public void SetSubnet(uint aSubnet) { }
+        public event EventHandler<EventArgs> AdapterListChanged { add { } remove { } }
+    }
+
+    /// <summary>
+    /// A plugin repository in a new folder; each Commit writes the given files and removes the rest.
+    /// </summary>
+    public class PluginRepository
+    {
+        public string Path;
+
+        public PluginRepository(string aPath)
+        {
+            Path = aPath;
+            LibGit2Sharp.Repository.Init(Path);
+        }
+
+        public void Commit(Dictionary<string, string> aFiles)
+        {
+            using (LibGit2Sharp.Repository lRepository = new LibGit2Sharp.Repository(Path))
+            {
+                foreach (string lFile in lRepository.Index.Select(e => e.Path).ToList())
+                {
+                    File.Delete(System.IO.Path.Combine(Path, lFile));
+                }
+                foreach (KeyValuePair<string, string> lFile in aFiles)
+                {
+                    string lFullName = System.IO.Path.Combine(Path, lFile.Key);
+                    Directory.CreateDirectory(System.IO.Path.GetDirectoryName(lFullName));
+                    File.WriteAllText(lFullName, lFile.Value);
+                }
+                Commands.Stage(lRepository, "*");
+                Signature lSignature = new Signature("test", "test@localhost", DateTimeOffset.Now);
+                lRepository.Commit("plugins", lSignature, lSignature);
+            }
+        }
+    }
 
     public TestServer(string aModel, string aGitUri)
     {
