@@ -18,7 +18,7 @@ public class ServerTests
             Assert.NotEmpty(Directory.GetFiles(Path.Combine(lServer.Root, "Log")));
         }
         // the refused Server's handle on the instance mutex, and the log file, go with the garbage
-        Log.Initialise(Path.GetTempPath(), "Test", "Elsewhere");
+        Log.Initialise(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), "Test", "Elsewhere");
         GC.Collect();
         GC.WaitForPendingFinalizers();
         PageMain lPage = new PageMain();
