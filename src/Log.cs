@@ -61,6 +61,8 @@ namespace CyreTro.MediaServer
         private void CreateLogfile(string aDate)
         {
             iDate = aDate;
+            if(iFile != null)
+                iFile.Close();
             Prune();
             string filename = String.Format("{0}{1}", iPrefix, iDate);
             string fullname = Path.Combine(iRoot, filename);

@@ -345,24 +345,24 @@ namespace CyreTro.MediaServer
 
         void OnReceiveAdapter(string aValue)
         {
+            iMutex.WaitOne();
             try
             {
                 // aValue is a position in the array built by GetAdapters. Non-numeric text ends in
                 // the empty catch, and a position at or past the end is ignored.
                 int i = int.Parse(aValue);
 
-                iMutex.WaitOne();
                 if (i < iAdapterList.Subnets.Count())
                 {
                     // A Mutex is re-entrant for its owning thread, so a change event raised
                     // synchronously from SetSubnet can take iMutex again in AdapterListChanged.
                     iNetworkManager.SetSubnet(iAdapterList.Subnets.ElementAt(i));
                 }
-                iMutex.ReleaseMutex();
             }
             catch
             {
             }
+            iMutex.ReleaseMutex();
         }
 
         /// <summary>
@@ -460,7 +460,10 @@ namespace CyreTro.MediaServer
             doc.OptionFixNestedTags = true;
 
             // Expects the base resolver to return a Stream.
-            doc.Load(o as Stream);
+            using (Stream s = o as Stream)
+            {
+                doc.Load(s);
+            }
 
             // The converted markup goes back as UTF-8 bytes in a non-writable stream.
             return new MemoryStream(System.Text.Encoding.UTF8.GetBytes(doc.DocumentNode.InnerHtml), false);
@@ -483,8 +486,11 @@ namespace CyreTro.MediaServer
             Log.Write("resolver", "[TEST] downloading {0}", absoluteUri.AbsoluteUri);
             
             object o = base.GetEntity(absoluteUri, role, ofObjectToReturn);
-            StreamReader sr = new StreamReader(o as Stream);
-            string s = sr.ReadToEnd();
+            string s;
+            using (StreamReader sr = new StreamReader(o as Stream))
+            {
+                s = sr.ReadToEnd();
+            }
 
             return new MemoryStream(System.Text.Encoding.UTF8.GetBytes(s), false);
         }

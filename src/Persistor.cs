@@ -183,26 +183,32 @@ namespace CyreTro.MediaServer
             iMutex.WaitOne();
             try
             {
-                // The active folder must be gone first because Directory.Move fails when the
-                // destination exists.
-                Directory.Delete(iActiveRoot, true);
+                try
+                {
+                    // The active folder must be gone first because Directory.Move fails when the
+                    // destination exists.
+                    Directory.Delete(iActiveRoot, true);
+                }
+                catch (System.IO.IOException)
+                {
+                    Log.Write("persistor", "IO Exception on delete in ActivateReplacement");
+                }
+                try
+                {
+                    Directory.Move(iReplacementRoot, iActiveRoot);
+                }
+                catch (System.IO.IOException)
+                {
+                    Log.Write("persistor", "IO Exception on move in ActivateReplacement");
+                }
+                iReplacement.Update(ECacheType.Active);
+                iActive = iReplacement;
+                iReplacement = null;
             }
-            catch (System.IO.IOException)
+            finally
             {
-                Log.Write("persistor", "IO Exception on delete in ActivateReplacement");
+                iMutex.ReleaseMutex();
             }
-            try
-            {
-                Directory.Move(iReplacementRoot, iActiveRoot);
-            }
-            catch (System.IO.IOException)
-            {
-                Log.Write("persistor", "IO Exception on move in ActivateReplacement");
-            }
-            iReplacement.Update(ECacheType.Active);
-            iActive = iReplacement;
-            iReplacement = null;
-            iMutex.ReleaseMutex();
         }
 
         #endregion
@@ -419,8 +425,10 @@ namespace CyreTro.MediaServer
                 Log.Write("persistor", "write image {0}", aUri);
                 try
                 {
-                    WebClient lWebClient = new WebClient();
-                    lWebClient.DownloadFile(aUri, lPath);
+                    using (WebClient lWebClient = new WebClient())
+                    {
+                        lWebClient.DownloadFile(aUri, lPath);
+                    }
                 }
                 catch
                 {
@@ -472,7 +480,10 @@ namespace CyreTro.MediaServer
             {
                 using (MemoryStream lBufferStream = new MemoryStream())
                 {
-                    aImage.GetThumbnailImage((int)lWidth, (int)lHeight, null, IntPtr.Zero).Save(lBufferStream, aImage.RawFormat);
+                    using (System.Drawing.Image lThumbnail = aImage.GetThumbnailImage((int)lWidth, (int)lHeight, null, IntPtr.Zero))
+                    {
+                        lThumbnail.Save(lBufferStream, aImage.RawFormat);
+                    }
                     return lBufferStream.ToArray();
                 }
             }

@@ -50,13 +50,16 @@ namespace CyreTro.MediaServer
             {
                 if (node.Name == "folder")
                 {
-                    // A sub-folder entry missing from the tree is skipped; one without folder.xml
-                    // passes a null blob to the constructor.
+                    // A sub-folder entry missing from the tree, or one without folder.xml, is
+                    // skipped.
                     ITree lFolder = iTree.GetFolder(node.Value.Trim());
                     if (lFolder != null)
                     {
                         IBlob lBlob = lFolder.GetBlob("folder.xml");
-                        Add(new PluginFolder(lBlob, iPersistor, this, iResolver, lFolder));
+                        if (lBlob != null)
+                        {
+                            Add(new PluginFolder(lBlob, iPersistor, this, iResolver, lFolder));
+                        }
                     }
                 }
                 if (node.Name == "xsl")

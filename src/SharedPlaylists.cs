@@ -19,9 +19,9 @@ namespace CyreTro.MediaServer
         public SharedPlaylists(NetworkAdapter aAdapter, string aRoot, string aMachineName, string aManufacturer, string aManufacturerUrl, string aModel, string aModelUrl, IResourceManager aResourceManager, IconInfo aIconInfo)
         {
             iSettingsPath = Path.Combine(aRoot, "playlists.settings");            
+            iEnabled = ReadEnabled();
             iPlaylistManager = new PlaylistManager(aAdapter, aRoot, aMachineName, aManufacturer, aManufacturerUrl, aModel, aModelUrl, aResourceManager, aIconInfo == null ? string.Empty : aIconInfo.IconUri, aIconInfo == null ? string.Empty : aIconInfo.Mimetype, aIconInfo == null ? 0 : aIconInfo.Width, aIconInfo == null ? 0 : aIconInfo.Height, aIconInfo == null ? 0 : aIconInfo.Depth);
             // The manager is created regardless and only started when enabled.
-            iEnabled = ReadEnabled();
             if (iEnabled)
             {
                 iPlaylistManager.Start();
@@ -41,13 +41,13 @@ namespace CyreTro.MediaServer
                 return iEnabled;
             }
             // The setting is written before start or stop, so a failed write throws and leaves the
-            // manager in its old state while iEnabled already holds the new value.
+            // flag and the manager in their old state.
             set
             {
                 if (iEnabled != value)
                 {
+                    WriteEnabled(value);
                     iEnabled = value;
-                    WriteEnabled(iEnabled);
                     if (iEnabled)
                     {
                         iPlaylistManager.Start();

@@ -29,7 +29,7 @@ namespace CyreTro.MediaServer
         {
             try
             {
-                DateTime lThen = DateTime.Parse(aDateTime);
+                DateTime lThen = DateTime.Parse(aDateTime).ToUniversalTime();
                 return lThen < iNow;
             }
             catch
@@ -41,7 +41,7 @@ namespace CyreTro.MediaServer
         {
             try
             {
-                DateTime lThen = DateTime.Parse(aDateTime);
+                DateTime lThen = DateTime.Parse(aDateTime).ToUniversalTime();
                 return lThen > iNow;
             }
             catch

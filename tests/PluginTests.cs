@@ -55,8 +55,9 @@ public class PluginTests
         TestServer.PluginRepository lRepository = new TestServer.PluginRepository(System.IO.Path.Combine(lFolder, "git"));
         lRepository.Commit(new Dictionary<string, string>
         {
-            { "folder.xml", Folder("Root", Item("Root item") + "<folder>sub</folder><xsl>page</xsl>") },
+            { "folder.xml", Folder("Root", Item("Root item") + "<folder>sub</folder><folder>empty</folder><xsl>page</xsl>") },
             { "sub/folder.xml", Folder("Sub", Item("Sub item")) },
+            { "empty/readme.txt", "a folder without folder.xml is skipped" },
             { "page.xsl", Xsl("Page", "html", Uri(lPage), "$d//h1", "$d//li", Uri(lArtwork)) },
         });
 

@@ -94,6 +94,8 @@ public class PresentationTests
             XElement lApp = App(lSession.Receive("SetWebAppsState", v => App(v, lName) != null), lName);
             Assert.True((bool)lApp.Element("Enabled"));
 
+            // a position that names no adapter changes nothing and leaves the page working
+            lSession.Send("adapter", "-1");
             lSession.Send("plugin", "!" + (string)lApp.Element("Id"));
 
             lSession.Receive("SetWebAppsState", v => App(v, lName) != null && !(bool)App(v, lName).Element("Enabled"));
