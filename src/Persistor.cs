@@ -460,11 +460,11 @@ namespace CyreTro.MediaServer
                 if (aImage.Width > aImage.Height)
                 {
                     lWidth = aSize;
-                    lHeight = (uint)(((float)aSize) * (((float)aImage.Height) / ((float)aImage.Width)));
+                    lHeight = (uint)(aSize * ((float)aImage.Height / aImage.Width));
                 }
                 else if (aImage.Height > aImage.Width)
                 {
-                    lWidth = (uint)(((float)aSize) * (((float)aImage.Width) / ((float)aImage.Height)));
+                    lWidth = (uint)(aSize * ((float)aImage.Width / aImage.Height));
                     lHeight = aSize;
                 }
             // Size 0, or a result equal to the original dimensions, re-encodes without scaling.
