@@ -40,12 +40,10 @@ namespace CyreTro.MediaServer
             : base(aBlob, aId, aPersistor, aParent, aResolver)
         {
             XmlDocument lXslDoc;
-            string lXslText;
             using (StreamReader reader = new StreamReader(new MemoryStream(iBlob.Contents)))
             {
                 lXslDoc = new XmlDocument();
-                lXslText = reader.ReadToEnd();
-                lXslDoc.LoadXml(lXslText);
+                lXslDoc.LoadXml(reader.ReadToEnd());
             }
 
             iXsl = new XslCompiledTransform();
@@ -552,7 +550,7 @@ namespace CyreTro.MediaServer
         private string iId;
         private string iParentId;
         private string iName;
-        private String iArtist;
+        private string iArtist;
         private string iDescription;
         private string iArtwork;
 
